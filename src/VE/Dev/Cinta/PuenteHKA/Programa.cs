@@ -41,7 +41,7 @@ internal static class HkaPuente
             if (linea.Trim().Length == 0) continue;
             Dictionary<string, object> orden;
             try { orden = Json.Deserialize<Dictionary<string, object>>(linea); }
-            catch (Exception exr) { Escribir(salida, Fallo("json-invalido", exr.Message)); continue; }
+            catch (Exception ex) { Escribir(salida, Fallo("json-invalido", ex.Message)); continue; }
 
             object id = orden.ContainsKey("id") ? orden["id"] : null;
             string op = Texto(orden, "op");
